@@ -30,13 +30,16 @@ public sealed class DownloadService(HttpClient http, ILogger<DownloadService> lo
         // MaxAttempts, and the last failure then propagates.
         for (int attempt = 1; ; attempt++)
         {
+            long reported = 0;
             try
             {
-                await AttemptAsync(uri, partialPath, expectedSize, onBytes, ct);
+                await AttemptAsync(uri, partialPath, expectedSize, bytes => { reported += bytes; onBytes(bytes); }, ct);
                 return;
             }
             catch (UpdateException ex) when (IsTransient(ex.Code) && attempt < MaxAttempts)
             {
+                // The next attempt starts from zero, so the bytes this one reported are taken back.
+                onBytes(-reported);
                 // With defaults, attempts 1, 2 and 3 wait about 1s, 2s and 4s, each scaled by 0.8
                 // to 1.2 and capped at MaxBackoff.
                 TimeSpan delay = Backoff(attempt, ex);

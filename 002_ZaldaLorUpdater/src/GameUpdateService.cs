@@ -293,9 +293,9 @@ public sealed class GameUpdateService : IGameUpdateService
     private async Task FetchAsync(GameRelease release, List<ManifestFile> files, IProgress<DownloadProgress>? progress, CancellationToken ct)
     {
         var total = files.Sum(f => f.Size);
-        // Bytes in partial files left by an earlier run are counted as done from the start, so a
-        // resumed download does not appear to begin at zero.
-        var done = files.Sum(f => PartialLength(release.Version, f.Sha256));
+        // Partial files are rewritten from zero, so only verified objects (already left out of
+        // files) count as done.
+        long done = 0;
         var lastReportTicks = 0L;
         var clock = System.Diagnostics.Stopwatch.StartNew();
 
@@ -332,12 +332,12 @@ public sealed class GameUpdateService : IGameUpdateService
 
     private async Task FetchOneAsync(GameRelease release, ManifestFile file, Action<long> onBytes, CancellationToken ct)
     {
-        var uri = FeedLayout.FileUri(_options.FeedBaseUri, GameId, release.Platform, release.Version, file.Path);
+        var uri = FeedLayout.FileUri(_options.FeedBaseUri!, GameId, release.Platform, release.Version, file.Path);
         var partial = _layout.PartialObjectPath(release.Version, file.Sha256);
 
         for (var attempt = 1; ; attempt++)
         {
-            // A partial file left from an earlier attempt or run is resumed rather than restarted.
+            // The partial file is rewritten from zero on every attempt.
             await _downloads.DownloadAsync(uri, partial, file.Size, onBytes, ct);
 
             var actual = await FileHasher.ComputeSha256Async(partial, ct);
@@ -371,9 +371,6 @@ public sealed class GameUpdateService : IGameUpdateService
         // both by the reuse and the download paths.
         return File.Exists(path) && new FileInfo(path).Length == file.Size;
     }
-
-    private long PartialLength(string version, string sha) =>
-        File.Exists(_layout.PartialObjectPath(version, sha)) ? new FileInfo(_layout.PartialObjectPath(version, sha)).Length : 0;
 
     // ---- install ---------------------------------------------------------------------
 

@@ -1,0 +1,14 @@
+/*
+ * Starts the launcher with Avalonia's classic desktop lifetime.
+ */
+using Avalonia;
+
+namespace ZaldaLor.Launcher;
+
+public static class Program
+{
+    [STAThread]
+    public static void Main(string[] args) => BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);
+
+    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>().UsePlatformDetect().LogToTrace();
+}
