@@ -68,6 +68,11 @@ public sealed class DownloadService(HttpClient http, ILogger<DownloadService> lo
         {
             throw new UpdateException(UpdateErrorCode.Network, "Download request failed: " + ex.Message, ex);
         }
+        catch (OperationCanceledException ex) when (!ct.IsCancellationRequested)
+        {
+            // The client's own timeout fired before the headers arrived; retried like a stall.
+            throw new UpdateException(UpdateErrorCode.Timeout, "Download request timed out: " + ex.Message, ex);
+        }
 
         using (response)
         {

@@ -451,24 +451,33 @@ public sealed class GameUpdateService : IGameUpdateService
     /// </summary>
     public async Task RecordLaunchAsync(string version, LaunchOutcome outcome, CancellationToken ct)
     {
-        var state = await _versions.LoadAsync(ct);
-        // Outcomes for a version that is no longer active are ignored, so a late report cannot
-        // mark the current version.
-        if (state.ActiveVersion != version)
+        // Taken so an install or rollback committing meanwhile is not overwritten with stale state.
+        await _gate.WaitAsync(ct);
+        try
         {
-            return;
+            var state = await _versions.LoadAsync(ct);
+            // Outcomes for a version that is no longer active are ignored, so a late report cannot
+            // mark the current version.
+            if (state.ActiveVersion != version)
+            {
+                return;
+            }
+
+            var healthy = outcome switch
+            {
+                LaunchOutcome.Healthy => true,
+                LaunchOutcome.TimedOut => state.LastLaunchSuccessful,
+                _ => false,
+            };
+
+            if (healthy != state.LastLaunchSuccessful)
+            {
+                await _versions.SaveAsync(state with { LastLaunchSuccessful = healthy }, ct);
+            }
         }
-
-        var healthy = outcome switch
+        finally
         {
-            LaunchOutcome.Healthy => true,
-            LaunchOutcome.TimedOut => state.LastLaunchSuccessful,
-            _ => false,
-        };
-
-        if (healthy != state.LastLaunchSuccessful)
-        {
-            await _versions.SaveAsync(state with { LastLaunchSuccessful = healthy }, ct);
+            _gate.Release();
         }
 
         _logger.LogInformation("{Game} {Version} launch outcome {Outcome}", GameId, version, outcome);

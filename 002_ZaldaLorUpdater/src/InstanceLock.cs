@@ -17,11 +17,12 @@ public sealed class InstanceLock : IDisposable
         Directory.CreateDirectory(installRoot);
         var path = Path.Combine(installRoot, "launcher.lock");
 
+        FileStream? stream = null;
         try
         {
             // FileShare.None is the lock itself. A second open by another launcher throws
             // IOException until this stream is disposed.
-            var stream = new FileStream(
+            stream = new FileStream(
                 path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None,
                 bufferSize: 1, FileOptions.None);
 
@@ -37,7 +38,8 @@ public sealed class InstanceLock : IDisposable
         catch (IOException)
         {
             // Failures other than IOException, such as access denied, propagate. Only contention
-            // reads as "held by another".
+            // reads as "held by another". A stream opened before a failed write is released.
+            stream?.Dispose();
             return null;
         }
     }

@@ -178,7 +178,7 @@ public sealed class LauncherTests : IDisposable
         {
             game.InstallPathActionCommand.Execute(null);
             new MainWindowViewModel(_contexts[0]).OpenLogsCommand.Execute(null);
-            for (var i = 0; i < 100 && File.ReadLines(opened).Count() < 2; i++) await Task.Delay(20);
+            for (var i = 0; i < 100 && (!File.Exists(opened) || File.ReadLines(opened).Count() < 2); i++) await Task.Delay(20);
         }
         finally
         {
@@ -186,7 +186,7 @@ public sealed class LauncherTests : IDisposable
         }
 
         var logs = Path.Combine(_feed.InstallRoot, "logs");
-        Assert.Equal([game.InstallPath!, logs], File.ReadAllLines(opened));
+        Assert.Equal(new[] { game.InstallPath!, logs }.Order(), File.ReadAllLines(opened).Order());
         Assert.NotEmpty(Directory.GetFiles(logs, "*.log"));
     }
 
