@@ -74,6 +74,10 @@ public sealed class ManifestClient(HttpClient http, ILogger<ManifestClient> logg
         {
             throw new UpdateException(UpdateErrorCode.Network, $"The update feed is unreachable: {ex.Message}", ex);
         }
+        catch (OperationCanceledException ex) when (!ct.IsCancellationRequested)
+        {
+            throw new UpdateException(UpdateErrorCode.Timeout, $"The update feed did not answer in time: {ex.Message}", ex);
+        }
 
         using (response)
         {
