@@ -20,7 +20,7 @@ public sealed class GameUpdateService : IGameUpdateService
     private readonly InstallationManager _installer;
     private readonly ManifestClient _manifests;
     private readonly DownloadService _downloads;
-    private readonly IPackageVerifier _platform;
+    private readonly IPackageVerifier _verifier;
     private readonly ILogger _logger;
 
     // One mutation at a time: a different Update cannot start while this one runs.
@@ -31,7 +31,7 @@ public sealed class GameUpdateService : IGameUpdateService
         string gameId,
         UpdaterOptions options,
         HttpClient http,
-        IPackageVerifier platform,
+        IPackageVerifier verifier,
         ILoggerFactory loggers,
         DownloadService? downloads = null)
     {
@@ -42,7 +42,7 @@ public sealed class GameUpdateService : IGameUpdateService
         _installer = new InstallationManager(_layout, _versions, loggers.CreateLogger<InstallationManager>());
         _manifests = new ManifestClient(http, loggers.CreateLogger<ManifestClient>());
         _downloads = downloads ?? new DownloadService(http, loggers.CreateLogger<DownloadService>());
-        _platform = platform;
+        _verifier = verifier;
         _logger = loggers.CreateLogger<GameUpdateService>();
         Health = new LaunchHealth(_layout);
     }
@@ -400,7 +400,7 @@ public sealed class GameUpdateService : IGameUpdateService
 
             try
             {
-                await _installer.InstallAsync(release, _platform.VerifyPlatformPackageAsync, ct);
+                await _installer.InstallAsync(release, _verifier.VerifyPlatformPackageAsync, ct);
             }
             catch (Exception)
             {
@@ -428,7 +428,7 @@ public sealed class GameUpdateService : IGameUpdateService
     {
         var installed = await GetInstalledAsync(ct)
             ?? throw new UpdateException(UpdateErrorCode.NotInstalled, $"{GameId} is not installed.");
-        await _platform.VerifyPlatformPackageAsync(installed.VersionDirectory, installed.Entrypoint, ct);
+        await _verifier.VerifyPlatformPackageAsync(installed.VersionDirectory, installed.Entrypoint, ct);
     }
 
     public async Task RollbackAsync(CancellationToken ct)
@@ -527,7 +527,7 @@ public sealed class GameUpdateService : IGameUpdateService
     private async Task EnsureNotRunningAsync(CancellationToken ct)
     {
         var installed = await GetInstalledAsync(ct);
-        if (installed is not null && await _platform.IsGameRunningAsync(installed.VersionDirectory, installed.Entrypoint, ct))
+        if (installed is not null && await _verifier.IsGameRunningAsync(installed.VersionDirectory, installed.Entrypoint, ct))
         {
             throw new UpdateException(UpdateErrorCode.GameRunning, "Close the game before updating.");
         }
