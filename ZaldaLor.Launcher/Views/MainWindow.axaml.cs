@@ -20,7 +20,7 @@ public partial class MainWindow : Window
             ExtendClientAreaTitleBarHeightHint = 44;
             // Kept equal to the title bar height hint, replacing the markup's 16-pixel default
             // spacer.
-            TitleBarSpacer.Height = 44;
+            TitleBarSpacer.Height = ExtendClientAreaTitleBarHeightHint;
         }
     }
 }
