@@ -3,8 +3,8 @@ using System.Text.Json.Serialization;
 namespace ZaldaLor.Updater.Models;
 
 /// <summary>
-/// The signed per-channel pointer the manager downloads from its static host (default <c>latest.json</c>, or a branch pointer
-/// such as <c>dev.json</c>). It names the version the manager must materialize plus the SHA-256 of that version's <c>manifest.json</c>,
+/// The signed per-channel pointer the manager downloads from its static host (<c>&lt;channel&gt;.json</c>, such as
+/// <c>stable.json</c>). It names the version the manager must materialize plus the SHA-256 of that version's <c>manifest.json</c>,
 /// and carries its own Ed25519 over {game, platform, channel, version, manifestSha256}.
 /// </summary>
 public sealed record ChannelPointer

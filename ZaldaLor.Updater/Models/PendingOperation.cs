@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 namespace ZaldaLor.Updater.Models;
 
 /// <summary>
-/// The <c>pending-operation.json</c> WAL in the data-root operation directory — the durable pointer to the in-flight
+/// The <c>pending.json</c> WAL in the data-root operation directory — the durable pointer to the in-flight
 /// operation (new launcher continuing an update, <c>--repair</c>, normal-start recovery) across the file writes and the
 /// activation step. It carries only the operation's identity (version + manifest sha256) — the operation's <c>manifest.json</c> /
 /// <c>pointer.json</c> files own their own signatures, and the operation directory is scoped by game so the record doesn't need to
